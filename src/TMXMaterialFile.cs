@@ -92,13 +92,12 @@ namespace Brimeto.Ag.FarmModel.TMX
             }
             catch (Exception ex)
             {
-                // The logged file name starts at the first "AgData" in the path. If it is absent,
-                // index is -1 and Substring throws here, which replaces the original exception.
+                // The logged file name starts at the first "AgData" in the path, when it is there.
                 var index = this.FileName.IndexOf("AgData", 0, StringComparison.InvariantCultureIgnoreCase);
                 summary.LogMessages.Add(new LogMessage {
                     StatusCode = StatusCode.Error,
                     Message = "There was an error processing the .agm file",
-                    FileName = this.FileName.Substring(index),
+                    FileName = index >= 0 ? this.FileName.Substring(index) : this.FileName,
                     Exception = ex
                 });
 

@@ -109,7 +109,7 @@ namespace Brimeto.Ag.FarmModel.TMX
             if (!Directory.Exists(materialsDir))
                 Directory.CreateDirectory(materialsDir);
 
-            foreach (var prod in summary.Products())
+            foreach (var prod in summary.Products)
             {
                 var uuid = prod.GetUuid();
                 var file = Path.Combine(materialsDir, $"{uuid}.agm");
@@ -285,7 +285,7 @@ namespace Brimeto.Ag.FarmModel.TMX
 
                         if (ExportLegacyBoundaries)
                         {
-                            root.GetOrCreateElement("boundaries");
+                            var legacyBoundaries = root.GetOrCreateElement("boundaries");
                             // Legacy boundary ids are derived by incrementing the field Guid, so
                             // repeated exports reuse the same ids. Without a field Guid, a new
                             // random id is used on every export.
@@ -293,7 +293,7 @@ namespace Brimeto.Ag.FarmModel.TMX
 
                             foreach (var p in extent)
                             {
-                                var boundary = root.GetElementByUuid("boundary", guid);
+                                var boundary = legacyBoundaries.GetElementByUuid("boundary", guid);
                                 boundary.SetElementValue("name", field.Name);
                                 boundary.SetElementValue("type", TMXBoundaryType.GENERIC.ToString()); //Field Extent is generic.
                                 boundary.SetElementValue("geometry", Helper.ToBase64String(p));
@@ -567,8 +567,10 @@ namespace Brimeto.Ag.FarmModel.TMX
                 case LandmarkType.Outbuilding:
                 case LandmarkType.Utilitypole:
                 case LandmarkType.Building:
+                case LandmarkType.Obstacle:
                     return "OBSTACLE";
                 case LandmarkType.Pest:
+                case LandmarkType.PestObservation:
                     return "PEST";
                 case LandmarkType.Weed:
                     return "WEED";
@@ -610,7 +612,7 @@ namespace Brimeto.Ag.FarmModel.TMX
             // giving 12160.
             conversion = M2perHA;
 
-            if (product.Form == ProductForm.Seed)
+            if (product.Form == ProductForm.CropSeed)
                 conversion *= 0.001;
             else if (product.Units == Units.UnitN || product.Units == Units.N)
                 conversion *= 1.216;
@@ -667,7 +669,7 @@ namespace Brimeto.Ag.FarmModel.TMX
                             return unitSystem == UnitSystem.Imperial ? TMXMaterialRateUnit.POUNDS_PER_ACRE : TMXMaterialRateUnit.KILOGRAMS_PER_HECTARE;
                         case ProductForm.Liquid:
                             return unitSystem == UnitSystem.Imperial ? TMXMaterialRateUnit.GALLONS_PER_ACRE : TMXMaterialRateUnit.LITERS_PER_HECTARE;
-                        case ProductForm.Seed:
+                        case ProductForm.CropSeed:
                             return unitSystem == UnitSystem.Imperial ? TMXMaterialRateUnit.KILOSEEDS_PER_ACRE : TMXMaterialRateUnit.KILOSEEDS_PER_HECTARE;
                         default:    //Some kind of unknown unit.
                             return unitSystem == UnitSystem.Imperial ? TMXMaterialRateUnit.POUNDS_PER_ACRE : TMXMaterialRateUnit.KILOGRAMS_PER_HECTARE;
@@ -712,7 +714,7 @@ namespace Brimeto.Ag.FarmModel.TMX
                 {
                     case MasterCrop.Barley:
                         return TMXMaterialClass.BARLEY;
-                    case MasterCrop.Beans:
+                    case MasterCrop.Bean:
                         return TMXMaterialClass.BEANS_DRY;
                     case MasterCrop.Canola:
                         return TMXMaterialClass.CANOLA;
@@ -724,15 +726,15 @@ namespace Brimeto.Ag.FarmModel.TMX
                         return TMXMaterialClass.COTTON;
                     case MasterCrop.Millet:
                         return TMXMaterialClass.MILLET;
-                    case MasterCrop.Oats:
+                    case MasterCrop.Oat:
                         return TMXMaterialClass.OATS;
-                    case MasterCrop.Peanuts:
+                    case MasterCrop.Peanut:
                         return TMXMaterialClass.PEANUTS;
                     case MasterCrop.Potatoes:
                         return TMXMaterialClass.POTATOES;
                     case MasterCrop.Rice:
                         return TMXMaterialClass.RICE;
-                    case MasterCrop.Rye:
+                    case MasterCrop.Ryegrass:
                         return TMXMaterialClass.RYE;
                     case MasterCrop.Sorghum:
                         return TMXMaterialClass.SORGHUM_GRAIN;
@@ -740,7 +742,7 @@ namespace Brimeto.Ag.FarmModel.TMX
                         return TMXMaterialClass.SOYBEANS;
                     case MasterCrop.SugarBeets:
                         return TMXMaterialClass.SUGAR_BEETS;
-                    case MasterCrop.Sunflowers:
+                    case MasterCrop.Sunflower:
                         return TMXMaterialClass.SUNFLOWERS;
                     case MasterCrop.Wheat:
                         return TMXMaterialClass.WHEAT;
@@ -772,7 +774,7 @@ namespace Brimeto.Ag.FarmModel.TMX
             if (product.Form == ProductForm.Liquid)
                 return TMXMaterialType.LIQUID;
 
-            if (product.Form == ProductForm.Seed)
+            if (product.Form == ProductForm.CropSeed)
                 return TMXMaterialType.ROW_CROP_SEED;
 
             if (product is Seed)

@@ -1,0 +1,9 @@
+namespace Brimeto.Ag.FarmModel
+{
+    public class Client : BaseObject
+    {
+        public Client(string key) : base(key)
+        {
+        }
+    }
+}

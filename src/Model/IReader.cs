@@ -1,0 +1,9 @@
+namespace Brimeto.Ag.FarmModel
+{
+    public interface IReader
+    {
+        string Context { get; set; }
+        Settings UserSettings { get; }
+        IFolderReader ValidateFolder(string folder);
+    }
+}

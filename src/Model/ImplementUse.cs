@@ -1,0 +1,7 @@
+namespace Brimeto.Ag.FarmModel
+{
+    public class ImplementUse
+    {
+        public Implement Implement { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brimeto.Ag.FarmModel
+{
+    public class Manure : Product
+    {
+        public Manure(string key) : base(key)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brimeto.Ag.FarmModel
+{
+    public class Operator : BaseObject
+    {
+        public Operator(string key) : base(key)
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Brimeto.Ag.FarmModel
+{
+    public class OperatorUse
+    {
+        public Operator Operator { get; set; }
+    }
+}

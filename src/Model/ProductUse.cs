@@ -1,0 +1,7 @@
+namespace Brimeto.Ag.FarmModel
+{
+    public class ProductUse
+    {
+        public Product Product { get; set; }
+    }
+}

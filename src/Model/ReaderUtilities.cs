@@ -1,0 +1,18 @@
+using System;
+using System.IO;
+
+namespace Brimeto.Ag.FarmModel
+{
+    public static class ReaderUtilities
+    {
+        /// <summary>
+        /// The folder itself when it is already named cardFolder (any case), else its cardFolder
+        /// subfolder.
+        /// </summary>
+        public static string BuildCardPath(string folder, string cardFolder)
+        {
+            var name = Path.GetFileName(folder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            return string.Equals(name, cardFolder, StringComparison.OrdinalIgnoreCase) ? folder : Path.Combine(folder, cardFolder);
+        }
+    }
+}

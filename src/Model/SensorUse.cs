@@ -1,0 +1,7 @@
+namespace Brimeto.Ag.FarmModel
+{
+    public class SensorUse
+    {
+        public Sensor Sensor { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Brimeto.Ag.FarmModel
+{
+    public class Settings
+    {
+        public UnitSystem UnitSystem { get; set; }
+    }
+
+    public enum UnitSystem
+    {
+        Metric,
+        Imperial
+    }
+}

@@ -1,0 +1,7 @@
+namespace Brimeto.Ag.FarmModel
+{
+    public class VehicleUse
+    {
+        public Vehicle Vehicle { get; set; }
+    }
+}
