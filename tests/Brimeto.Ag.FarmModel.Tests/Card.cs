@@ -15,9 +15,20 @@ namespace Brimeto.Ag.FarmModel.Tests
     /// </summary>
     internal static class Card
     {
+        /// <summary>
+        /// Under the build output, cleared when a test run starts.
+        /// </summary>
+        private static readonly string Root = Path.Combine(AppContext.BaseDirectory, "cards");
+
+        static Card()
+        {
+            if (Directory.Exists(Root))
+                Directory.Delete(Root, true);
+        }
+
         public static string NewFolder()
         {
-            var path = Path.Combine(Path.GetTempPath(), "tmx-tests", Guid.NewGuid().ToString("N"));
+            var path = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(path);
             return path;
         }

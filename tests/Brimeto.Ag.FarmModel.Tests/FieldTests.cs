@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Brimeto.Ag.FarmModel.Extensions;
 using Brimeto.Ag.FarmModel.Guidance;
 using Brimeto.Ag.FarmModel.Spatial;
 using Brimeto.Ag.FarmModel.TMX;
@@ -99,7 +98,7 @@ namespace Brimeto.Ag.FarmModel.Tests
         [Fact]
         public void LegacyBoundaries_AreWrittenAsGenericBoundaries_AndReadAsOtherAreas()
         {
-            var id = Guid.NewGuid();
+            var id = Guid.Parse("6f1c0d3e-5a2b-4c9d-8e7f-0000000000ff");
             var summary = new Summary();
             summary.Fields.Add(new Field(id.ToString()) { Guid = id, Name = "Home", Boundary = new MultiPolygon { Card.Square(0, 0, 10), Card.Square(20, 0, 10) } });
             var writer = new TMXWriter();
@@ -109,7 +108,8 @@ namespace Brimeto.Ag.FarmModel.Tests
 
             var boundaries = field.Landmarks.OrderBy(o => o.Key).ToList();
             Assert.All(boundaries, o => Assert.Equal(LandmarkType.OtherArea, o.Type));
-            Assert.Equal(new[] { id.Increment(), id.Increment().Increment() }, boundaries.Select(o => o.Guid.Value));
+            // Ids follow the field's Guid, carrying into the next byte.
+            Assert.Equal(new[] { "6f1c0d3e-5a2b-4c9d-8e7f-000000000100", "6f1c0d3e-5a2b-4c9d-8e7f-000000000101" }, boundaries.Select(o => o.Key));
             Assert.Equal(20, Assert.IsType<Polygon>(boundaries[1].Geometry)[0][0].X);
             Assert.Equal(2, field.Boundary.Count);
         }

@@ -39,10 +39,10 @@ namespace Brimeto.Ag.FarmModel.Tests
                     new XElement("parentUuid", implementId), new XElement("width", 12 + i * 6), new XElement("overlap", 0.5 + i),
                     new XElement("operation_type", "SPRAYING")));
             }
-            foreach (var name in new[] { "Ann", "Guest" })
+            foreach (var name in new[] { "Ann", "Guest", "Bob" })
             {
                 var id = Guid.NewGuid();
-                Card.WriteArchive(Path.Combine(agData, "Users", $"{name}.agu"), id, Item("user_profile", id, name));
+                Card.WriteArchive(Path.Combine(agData, "Users", $"{name}.agu"), id, Item("user_profile", id, name, new XAttribute("isDeleted", name == "Bob")));
             }
             WriteMaterial(agData, "Rinse", "LIQUID", "WATER", "UNKNOWN", 10000);
 
@@ -63,6 +63,7 @@ namespace Brimeto.Ag.FarmModel.Tests
                 Assert.All(implement.Profiles, o => Assert.Equal(OperationType.Spraying, o.OperationType));
 
                 Assert.Equal("Ann", Assert.Single(read.Operators).Name);
+                Assert.True(read.Operators.WithDeleted().Single(o => o.Name == "Bob").IsDeleted);
                 Assert.Equal("Rinse", Assert.IsType<Water>(Assert.Single(read.Products)).Name);
             }
         }

@@ -66,6 +66,7 @@ namespace Brimeto.Ag.FarmModel.Tests
             Assert.Equal("Acme", file.Properties["Client"]);
             Assert.Equal("North", file.Properties["Farm"]);
             Assert.Equal("Home", file.Properties["Field"]);
+            Assert.Equal(DateTimeKind.Utc, Assert.IsType<DateTime>(file.Properties["StartTime"]).Kind);
             Assert.Equal(new DateTime(2026, 4, 1, 8, 0, 0, DateTimeKind.Utc), file.Properties["StartTime"]);
 
             var summary = new Summary();
@@ -108,7 +109,8 @@ namespace Brimeto.Ag.FarmModel.Tests
                 Layer("area", "prescription_column_units", "LITERS_PER_HECTARE", Sample("area", Card.Square(2, 0, 1), ("applied_rate", 300))),
                 Layer("line", "material_uuid", _material, Sample("line", new Line { new Point(0, 0), new Point(1, 1) }, ("speed", "NaN")))));
 
-            var sets = Assert.Single(Card.Read(folder).Tasks).Sessions[0].DataSets;
+            var session = Assert.Single(Card.Read(folder).Tasks).Sessions[0];
+            var sets = session.DataSets;
 
             // The line layer's only sample has no usable value, so the layer is left out.
             Assert.Equal(3, sets.Count);
@@ -119,6 +121,7 @@ namespace Brimeto.Ag.FarmModel.Tests
             Assert.Null(sets[2].Samples.Single().SampleValues[0].Product);
             Assert.Same(sets[0].SensorUses[1].Sensor, sets[1].SensorUses[1].Sensor);
             Assert.Equal("GroundSpeed", sets[0].SensorUses[1].Sensor.Name);
+            Assert.Equal("Urea", Assert.Single(session.Products).Product.Name);
         }
 
         [Fact]
