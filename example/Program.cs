@@ -40,7 +40,7 @@ namespace Example
             Print(summary);
             if (args.Length > 1)
             {
-                summary.Source = new Source { Guid = Guid.NewGuid(), FileName = Path.GetFileName(Path.GetFullPath(args[1]).TrimEnd('/')) };
+                summary.Source = new Source { Guid = Guid.NewGuid(), FileName = Path.GetFileName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(args[1]))) };
                 new TMXWriter().WriteFiles(summary, args[1]);
                 Console.WriteLine($"Wrote {Path.Combine(args[1], "AgData")}");
             }

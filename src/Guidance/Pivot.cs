@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Brimeto.Ag.FarmModel.Extensions;
 using Brimeto.Ag.FarmModel.Spatial;
 
 namespace Brimeto.Ag.FarmModel.Guidance
@@ -19,7 +20,7 @@ namespace Brimeto.Ag.FarmModel.Guidance
         /// </summary>
         public Line ToLine(string key)
         {
-            if (Properties.FirstOrDefault(o => o.Key == key).Value is Line line)
+            if (Properties.TryGetValue(key, out Line line))
                 return line;
 
             return new Line(Enumerable.Range(0, 36).Select(i => new Point(

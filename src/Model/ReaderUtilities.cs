@@ -11,7 +11,7 @@ namespace Brimeto.Ag.FarmModel
         /// </summary>
         public static string BuildCardPath(string folder, string cardFolder)
         {
-            var name = Path.GetFileName(folder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(folder));
             return string.Equals(name, cardFolder, StringComparison.OrdinalIgnoreCase) ? folder : Path.Combine(folder, cardFolder);
         }
     }
