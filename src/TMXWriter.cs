@@ -591,7 +591,7 @@ namespace Brimeto.Ag.FarmModel.TMX
             }
         }
 
-        private static string RemoveIllegalCharacters(string fileName)
+        internal static string RemoveIllegalCharacters(string fileName)
         {
             return Path.GetInvalidFileNameChars()
                 .Aggregate(fileName, (current, c) => current.Replace(c.ToString(), "_"));

@@ -24,8 +24,7 @@ namespace Brimeto.Ag.FarmModel.Shared.Prescriptions
             var perArea = useMetric ? M2PerHectare : M2PerAcre;
             foreach (var workOrder in workOrders)
             {
-                var name = Path.GetInvalidFileNameChars().Aggregate(workOrder.Name, (current, c) => current.Replace(c, '_'));
-                var path = Path.Combine(folder, name + ".shp");
+                var path = Path.Combine(folder, TMXWriter.RemoveIllegalCharacters(workOrder.Name) + ".shp");
                 var features = workOrder.RxMap.Zones.Select(zone =>
                     new Feature(Helper.ToNts(zone.Geometry), new AttributesTable { { "RATE", zone.Rate * perArea } }));
                 Shapefile.WriteAllFeatures(features, path);
