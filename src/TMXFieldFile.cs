@@ -96,9 +96,9 @@ namespace Brimeto.Ag.FarmModel.TMX
 					if (!string.IsNullOrEmpty(farmName))
 					{
 						// The farm key joins client and farm names with no separator, so "AB"+"C"
-						// and "A"+"BC" give the same key and share one farm.
+						// and "A"+"BC" give the same key; the farm's client tells them apart.
 						var farmKey = $"{clientName}{farmName}";
-						farm = summary.Farms.FirstOrDefault(o => o.Key == farmKey);
+						farm = summary.Farms.FirstOrDefault(o => o.Key == farmKey && o.Client == client);
 						if (farm == null)
 						{
 							farm = new Farm(farmKey) { Name = farmName, Client = client };

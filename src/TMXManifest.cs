@@ -16,34 +16,46 @@ namespace Brimeto.Ag.FarmModel.TMX
         {
             this._archive = ZipFile.OpenRead(filename);
 
-            // Single throws when manifest.xml is absent or appears more than once, so such an
-            // archive fails construction.
-            var doc = XDocument.Load(this._archive.Entries.Single(o => o.FullName == "manifest.xml").Open());
-            if (doc.Root == null)
+            // The archive is closed again when the constructor throws, since no caller gets it to
+            // dispose.
+            try
             {
-                throw new Exception("Manifest missing root element");
+                // Single throws when manifest.xml is absent or appears more than once, so such an
+                // archive fails construction.
+                XDocument doc;
+                using (var stream = this._archive.Entries.Single(o => o.FullName == "manifest.xml").Open())
+                    doc = XDocument.Load(stream);
+                if (doc.Root == null)
+                {
+                    throw new Exception("Manifest missing root element");
+                }
+
+                var uuidElement = doc.Root.Element("uuid");
+                if (uuidElement == null)
+                {
+                    throw new Exception("Manifest missing uuid element");
+                }
+
+                // Lowercased so prefix matching in IsUuidEntry agrees with the lowercased entry names.
+                this._uuid = uuidElement.Value.ToLowerInvariant();
+                this._key = Helper.GetKey(Guid.Parse(this._uuid));
+                this._iv = Helper.HexStringToBytes(doc.Descendants("iv").Single().Value);
+                // Deferred query over the manifest; it is re-run each time the entries are enumerated.
+                this._entries = doc.Descendants("entry").Select(o => o.Value.ToLowerInvariant());
+
+                // If no entry starts with the uuid, a null name is passed on, no archive entry matches
+                // it, and Document is null, so reading Root here throws.
+                this.Document = this.OpenUuidEntry();
+                this.DocumentRoot = this.Document.Root;
+                if (this.DocumentRoot == null)
+                {
+                    throw new Exception("Document missing root element");
+                }
             }
-
-            var uuidElement = doc.Root.Element("uuid");
-            if (uuidElement == null)
+            catch
             {
-                throw new Exception("Manifest missing uuid element");
-            }
-
-            // Lowercased so prefix matching in IsUuidEntry agrees with the lowercased entry names.
-            this._uuid = uuidElement.Value.ToLowerInvariant();
-            this._key = Helper.GetKey(Guid.Parse(this._uuid));
-            this._iv = Helper.HexStringToBytes(doc.Descendants("iv").Single().Value);
-            // Deferred query over the manifest; it is re-run each time the entries are enumerated.
-            this._entries = doc.Descendants("entry").Select(o => o.Value.ToLowerInvariant());
-
-            // If no entry starts with the uuid, a null name is passed on, no archive entry matches
-            // it, and Document is null, so reading Root here throws.
-            this.Document = this.OpenUuidEntry();
-            this.DocumentRoot = this.Document.Root;
-            if (this.DocumentRoot == null)
-            {
-                throw new Exception("Document missing root element");
+                this._archive.Dispose();
+                throw;
             }
         }
 

@@ -107,7 +107,7 @@ namespace Brimeto.Ag.FarmModel.TMX
       var implement = _summary.Implements.WithDeleted(true).FirstOrDefault(o => o.Key == implementUuid || o.Profiles.Any(p => p.Key == implementUuid));
       if (implement != null) session.Implements.Add(new ImplementUse {Implement = implement});
 
-      var data = root.Element("data");
+      var data = root.Element("data") ?? new XElement("data");
 
       // Area, line and point layers are added in that order.
       session.DataSets.AddRange(ConvertLayerObject(data, session, "area"));

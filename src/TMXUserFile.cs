@@ -35,7 +35,7 @@ namespace Brimeto.Ag.FarmModel.TMX
 					{
 						Name = Name,
 						Guid = UUID.ToGuid(),
-						UpdatedUTC = _xml.GetValue(root, "created").ToDateTime(),
+						UpdatedUTC = (_xml.GetValue(root, "modified") ?? _xml.GetValue(root, "created")).ToDateTime(),
 						IsDeleted = (root.Attribute("isDeleted")?.Value).ToBool(),
 					};
 					summary.Operators.Add(user);

@@ -434,7 +434,7 @@ namespace Brimeto.Ag.FarmModel.TMX
             // The line uuid is only created when the stored set has none, so re-exports keep the
             // existing id.
             line.SetAttributeValueIfNotExists("uuid", Guid.NewGuid().ToString());
-            line.SetElementValueIfNotExists("time", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+            line.SetElementValueIfNotExists("time", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
 
             var geometry = GetGuidanceGeometry(pattern, out var lineType);
             line.SetElementValue("type", lineType.ToString());
@@ -608,13 +608,13 @@ namespace Brimeto.Ag.FarmModel.TMX
         private static TMXMaterialRateUnit GetMaterialRateUnit(Product product, UnitSystem unitSystem, out double conversion)
         {
             // The rate conversion starts at 10000 square metres per hectare. Seed multiplies it by
-            // 0.001, so a rate of 3.5 is written as 35. Nitrogen units multiply it by 1.216,
-            // giving 12160.
+            // 0.001, so a rate of 3.5 is written as 35. Ounces multiply it by 1.216, giving 12160,
+            // which the material reader divides back.
             conversion = M2perHA;
 
             if (product.Form == ProductForm.CropSeed)
                 conversion *= 0.001;
-            else if (product.Units == Units.UnitN || product.Units == Units.N)
+            else if (product.Units == Units.T_fl_oz)
                 conversion *= 1.216;
 
             // A unit stored in the product's properties overrides the unit worked out below. The
@@ -651,11 +651,6 @@ namespace Brimeto.Ag.FarmModel.TMX
                     {
                         if (unitSystem == UnitSystem.Imperial)
                         {
-                            // This is a second multiplication on top of the nitrogen factor
-                            // applied above. For an imperial nitrogen product the total factor
-                            // becomes 10000 × 1.216 × 1.216 = 14786.56, so a rate of 0.01 is
-                            // written as 147.87.
-                            conversion *= 1.216; //Convert from 650# per acre to 790.4# per acre (only the NP of the NPK)  <-- This is per acre in both FW and FM
                             return TMXMaterialRateUnit.NITROGEN_POUNDS_PER_ACRE;
                         }
                         return TMXMaterialRateUnit.NITROGEN_KILOGRAMS_PER_HECTARE;
@@ -764,11 +759,11 @@ namespace Brimeto.Ag.FarmModel.TMX
         private static TMXMaterialType GetProductType(Product product)
         {
             // The form is checked before the product type, so a Seed with Dry form is written as
-            // GRANULAR_SEED by the form rule.
+            // GRANULAR_SEED by the form rule, and any other dry product as GRANULAR_FERTILIZER.
             if (product.Form == ProductForm.Anhydrous)
                 return TMXMaterialType.ANHYDROUS;
 
-            if (product.Form == ProductForm.Dry)
+            if (product.Form == ProductForm.Dry && product is Seed)
                 return TMXMaterialType.GRANULAR_SEED;
 
             if (product.Form == ProductForm.Liquid)
@@ -874,7 +869,8 @@ namespace Brimeto.Ag.FarmModel.TMX
                     // the uuid to decrypt the entry.
                     var key = Helper.GetKey(uuid);
                     var iv = new byte[16];
-                    RandomNumberGenerator.Create().GetBytes(iv);
+                    using (RandomNumberGenerator csprng = RandomNumberGenerator.Create())
+                        csprng.GetBytes(iv);
 
                     archive.AddXmlEntry("manifest.xml", (xwriter) =>
                     {

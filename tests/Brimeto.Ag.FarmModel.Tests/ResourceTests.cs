@@ -42,7 +42,8 @@ namespace Brimeto.Ag.FarmModel.Tests
             foreach (var name in new[] { "Ann", "Guest", "Bob" })
             {
                 var id = Guid.NewGuid();
-                Card.WriteArchive(Path.Combine(agData, "Users", $"{name}.agu"), id, Item("user_profile", id, name, new XAttribute("isDeleted", name == "Bob")));
+                Card.WriteArchive(Path.Combine(agData, "Users", $"{name}.agu"), id, Item("user_profile", id, name, new XAttribute("isDeleted", name == "Bob"),
+                    new XElement("created", "2026-01-01T00:00:00Z"), new XElement("modified", "2026-03-01T00:00:00Z")));
             }
             WriteMaterial(agData, "Rinse", "LIQUID", "WATER", "UNKNOWN", 10000);
 
@@ -63,6 +64,7 @@ namespace Brimeto.Ag.FarmModel.Tests
                 Assert.All(implement.Profiles, o => Assert.Equal(OperationType.Spraying, o.OperationType));
 
                 Assert.Equal("Ann", Assert.Single(read.Operators).Name);
+                Assert.Equal(new DateTime(2026, 3, 1), read.Operators.Single().UpdatedUTC);
                 Assert.True(read.Operators.WithDeleted().Single(o => o.Name == "Bob").IsDeleted);
                 Assert.Equal("Rinse", Assert.IsType<Water>(Assert.Single(read.Products)).Name);
             }
@@ -110,16 +112,23 @@ namespace Brimeto.Ag.FarmModel.Tests
                 Assert.Equal(expected.OrderBy(o => o.Key), products.Select(o => new KeyValuePair<string, (ProductForm, Units, string)>(o.Key,
                     (o.Value.Form, o.Value.Units, o.Value.Properties.GetValue("TmxMaterialRateUnit", ""))) ).OrderBy(o => o.Key));
                 Assert.Equal(32000, products["Corn 1"].DefaultRate, 9);
+                Assert.Equal(1, products["Stick"].DefaultRate, 9);
             }
 
-            // A product with no kept rate unit is written in the writer's unit system.
+            // A product with no kept rate unit is written in the writer's unit system, its rate
+            // unscaled; a dry product that is no seed stays what it is.
             var summary = new Summary();
             summary.Products.Add(new Fertilizer(Guid.NewGuid().ToString()) { Name = "Potash", Units = Units.Kilograms, DefaultRate = 0.01 });
+            summary.Products.Add(new Fertilizer(Guid.NewGuid().ToString()) { Name = "UAN", Units = Units.N, DefaultRate = 0.01 });
+            summary.Products.Add(new Fertilizer(Guid.NewGuid().ToString()) { Name = "Lime", Form = ProductForm.Dry, Units = Units.Kilograms });
             var imperial = new TMXWriter();
             imperial.UserSettings.UnitSystem = UnitSystem.Imperial;
-            var potash = Assert.Single(Card.WriteAndRead(summary, imperial).Products);
-            Assert.Equal(Units.Pounds, potash.Units);
-            Assert.Equal("POUNDS_PER_ACRE", potash.Properties.GetValue("TmxMaterialRateUnit", ""));
+            var written = Card.WriteAndRead(summary, imperial).Products.ToDictionary(o => o.Name);
+            Assert.Equal(Units.Pounds, written["Potash"].Units);
+            Assert.Equal("POUNDS_PER_ACRE", written["Potash"].Properties.GetValue("TmxMaterialRateUnit", ""));
+            Assert.Equal(0.01, written["UAN"].DefaultRate, 9);
+            Assert.Equal("NITROGEN_POUNDS_PER_ACRE", written["UAN"].Properties.GetValue("TmxMaterialRateUnit", ""));
+            Assert.IsType<Fertilizer>(written["Lime"]);
         }
 
         [Fact]

@@ -103,13 +103,18 @@ namespace Brimeto.Ag.FarmModel.Tests
         [Fact]
         public void Samples_FollowTheSensorAndRateRules()
         {
-            var folder = WriteCard(Session(
+            var bare = Session();
+            bare.Element("data").Remove();
+            var folder = WriteCard(bare, Session(
                 Layer("area", "material_uuid", _material, Sample("area", Card.Square(0, 0, 1), ("applied_rate", 100), ("speed", 1))),
                 Layer("area", "material_uuid", _material, Sample("area", Card.Square(1, 0, 1), ("applied_rate", 200), ("speed", 2))),
                 Layer("area", "prescription_column_units", "LITERS_PER_HECTARE", Sample("area", Card.Square(2, 0, 1), ("applied_rate", 300))),
                 Layer("line", "material_uuid", _material, Sample("line", new Line { new Point(0, 0), new Point(1, 1) }, ("speed", "NaN")))));
 
-            var session = Assert.Single(Card.Read(folder).Tasks).Sessions[0];
+            var sessions = Assert.Single(Card.Read(folder).Tasks).Sessions;
+            // A session without data is kept, with no data sets.
+            Assert.Empty(sessions[0].DataSets);
+            var session = sessions[1];
             var sets = session.DataSets;
 
             // The line layer's only sample has no usable value, so the layer is left out.
