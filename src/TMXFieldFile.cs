@@ -58,9 +58,9 @@ namespace Brimeto.Ag.FarmModel.TMX
 		{
 			try
 			{
-				using (TMXManifest FieldManifest = OpenManifest())
+				using (TMXManifest manifest = OpenManifest())
 				{
-					XElement root = FieldManifest.DocumentRoot;
+					XElement root = manifest.DocumentRoot;
 					var clientName = _xml.GetValue(root, "client");
 					// The literal text "NULL" means no value, and is treated like a missing
 					// element.
@@ -122,7 +122,7 @@ namespace Brimeto.Ag.FarmModel.TMX
 					// Guidance is read last, and it fills _headlandInfills as a side effect of
 					// building headland patterns.
 					ReadGuidance(root, field);
-					field.AddRawFileProperty(Name, FieldManifest.Document);
+					field.AddRawFileProperty(Name, manifest.Document);
 					summary.Fields.Add(field);
 				}
 			}
@@ -222,9 +222,9 @@ namespace Brimeto.Ag.FarmModel.TMX
 		/// <summary>
 		/// Unknown or null categories map to Undefined.
 		/// </summary>
-		private static LandmarkType GetLandmarkType(string p)
+		private static LandmarkType GetLandmarkType(string category)
 		{
-			switch (p)
+			switch (category)
 			{
 				case "ROCK":
 					return LandmarkType.Rock;

@@ -24,14 +24,14 @@ namespace Brimeto.Ag.FarmModel.TMX
         {
 			try
 			{
-				using (TMXManifest ImContents = OpenManifest())
+				using (TMXManifest manifest = OpenManifest())
 				{
-					var root = ImContents.DocumentRoot;
+					var root = manifest.DocumentRoot;
 					// Files without a parentUuid use their own UUID as the implement key, and so
 					// stand alone.
 					var implementKey = root.NullableGuidElement("parentUuid")?.ToString() ?? UUID;
 					double width = root.DoubleElement("width");
-					double overlay = root.DoubleElement("overlap");
+					double overlap = root.DoubleElement("overlap");
 
 					Implement implement = summary.Implements.FirstOrDefault(o => o.Key == implementKey);
 					// Width, overlap and geometry come from the first file seen for a key. Later
@@ -46,7 +46,7 @@ namespace Brimeto.Ag.FarmModel.TMX
 							LayoutType = root.StringElement("layout_type"),
 							MountType = root.StringElement("mount_type"),
 							Width = width,
-							Overlap = overlay,
+							Overlap = overlap,
 							HitchtoBoom = root.DoubleElement("hitch_to_boom"),
 							HitchtoDrag = root.DoubleElement("hitch_to_drag"),
 							LROffset = root.DoubleElement("left_right_offset"),
@@ -64,10 +64,10 @@ namespace Brimeto.Ag.FarmModel.TMX
 							IsDeleted = root.BoolAttribute("isDeleted"),
 							UpdatedUTC = root.NullableDateTimeElement("modified"),
 							ApplicationWidth = width,
-							SwathWidth = width - overlay,
+							SwathWidth = width - overlap,
 							OperationType = MapOperationType(root.StringElement("operation_type")),
 							LayoutType = root.StringElement("layout_type"),
-							Data = ImContents.Document.CompressedBytes()
+							Data = manifest.Document.CompressedBytes()
 						});
 				}
 			}
@@ -88,9 +88,9 @@ namespace Brimeto.Ag.FarmModel.TMX
 		/// <summary>
 		/// Unlisted or null operation types map to Unknown.
 		/// </summary>
-		private static OperationType MapOperationType(string str)
+		private static OperationType MapOperationType(string operationType)
 		{
-			switch (str)
+			switch (operationType)
 			{
 				case "HARVESTING":
 					return OperationType.Harvesting;

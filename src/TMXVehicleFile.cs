@@ -18,9 +18,9 @@ namespace Brimeto.Ag.FarmModel.TMX
 		{
 			 try
 			{
-				using (TMXManifest VMContents = OpenManifest())
+				using (TMXManifest manifest = OpenManifest())
 				{
-					var root = VMContents.DocumentRoot;
+					var root = manifest.DocumentRoot;
 					// A file without a root element adds nothing.
 					if (root == null)
 						return;
@@ -50,7 +50,7 @@ namespace Brimeto.Ag.FarmModel.TMX
 							UpdatedUTC = root.NullableDateTimeElement("modified"),
 							VehicleType = root.StringElement("type"),
 							Manufacturer = root.StringElement("manufacturer"),
-							Data = VMContents.Document.CompressedBytes()
+							Data = manifest.Document.CompressedBytes()
 						});
 				}
 			}
