@@ -100,8 +100,8 @@ namespace Brimeto.Ag.FarmModel.TMX
       if (oper != null) session.Operators.Add(new OperatorUse {Operator = oper});
 
       var vehicleUuid = _xml.GetValue(root, "vehicle");
-      var vehic = _summary.Vehicles.WithDeleted(true).FirstOrDefault(o => o.Key == vehicleUuid || o.Profiles.Any(p => p.Key == vehicleUuid));
-      if (vehic != null) session.Vehicles.Add(new VehicleUse {Vehicle = vehic});
+      var vehicle = _summary.Vehicles.WithDeleted(true).FirstOrDefault(o => o.Key == vehicleUuid || o.Profiles.Any(p => p.Key == vehicleUuid));
+      if (vehicle != null) session.Vehicles.Add(new VehicleUse {Vehicle = vehicle});
 
       var implementUuid = _xml.GetValue(root, "implement");
       var implement = _summary.Implements.WithDeleted(true).FirstOrDefault(o => o.Key == implementUuid || o.Profiles.Any(p => p.Key == implementUuid));
@@ -119,13 +119,13 @@ namespace Brimeto.Ag.FarmModel.TMX
 
     private IEnumerable<DataSet> ConvertLayerObject(XElement data, Session session, string type)
     {
-      var areaLayers = GetLayers(data, type);
-      if (areaLayers == null)
+      var layers = GetLayers(data, type);
+      if (layers == null)
         return null;
 
       var result = new List<DataSet>();
 
-      foreach (var layer in areaLayers)
+      foreach (var layer in layers)
       {
         var product = ReadLayerProduct(layer);
         session.Products.GetOrAdd(product);
@@ -182,16 +182,14 @@ namespace Brimeto.Ag.FarmModel.TMX
     {
       // Only the first material_uuid property counts. A material not found in the summary's
       // products gives no product for the layer.
-      var materialAttr = layer?.Element("properties")?.Elements("property").FirstOrDefault(o => o.Attribute("name")?.Value == "material_uuid");
-      if (materialAttr == null) return null;
+      var materialProperty = layer?.Element("properties")?.Elements("property").FirstOrDefault(o => o.Attribute("name")?.Value == "material_uuid");
+      if (materialProperty == null) return null;
 
-      var product = _summary.Products.FirstOrDefault(p => p.Key == materialAttr.Value);
+      var product = _summary.Products.FirstOrDefault(p => p.Key == materialProperty.Value);
       if (product == null)
         return null;
 
-      var rx = new ProductUse {Product = product};
-
-      return rx;
+      return new ProductUse {Product = product};
     }
 
     private List<SampleValueBuilder> ReadSampleValues(XContainer area, DataSet dataset, Product product, Units rxUnit)
@@ -293,10 +291,10 @@ namespace Brimeto.Ag.FarmModel.TMX
     /// Properties without a name attribute are skipped. Duplicate names are kept, because the
     /// result is a list and not a dictionary.
     /// </summary>
-    private static List<KeyValuePair<string, object>> ReadDataSetProperties(XContainer areaLayer)
+    private static List<KeyValuePair<string, object>> ReadDataSetProperties(XContainer layer)
     {
       var result = new List<KeyValuePair<string, object>>();
-      var props = areaLayer.Element("properties");
+      var props = layer.Element("properties");
       if (props != null)
       {
         result = props.Elements("property")
