@@ -1,6 +1,7 @@
 namespace Brimeto.Ag.FarmModel.TMX
 {
     using System;
+    using System.Collections.Generic;
     using System.IO.Compression;
     using System.Linq;
     using System.Xml.Linq;
@@ -67,7 +68,7 @@ namespace Brimeto.Ag.FarmModel.TMX
 
         private bool IsUuidEntry(string entry) => entry.StartsWith(this._uuid);
 
-        public System.Collections.Generic.IEnumerable<string> GetSupplementEntries() => this._entries.Where(o => !this.IsUuidEntry(o));
+        public IEnumerable<string> GetSupplementEntries() => this._entries.Where(o => !this.IsUuidEntry(o));
 
         private XDocument OpenUuidEntry() => this.OpenEntryXML(this._entries.FirstOrDefault(this.IsUuidEntry));
 
@@ -98,6 +99,6 @@ namespace Brimeto.Ag.FarmModel.TMX
 
         private readonly byte[] _iv;
 
-        private readonly System.Collections.Generic.IEnumerable<string> _entries;
+        private readonly IEnumerable<string> _entries;
     }
 }

@@ -36,7 +36,7 @@ namespace Brimeto.Ag.FarmModel.TMX
         public bool ExportLegacyBoundaries
         {
             // The settings object is cast to TMXWriterSettings. Null settings give false.
-            get { return ((TMXWriterSettings)(object)UserSettings)?.ExportLegacyBoundaries ?? false; }
+            get { return ((TMXWriterSettings)UserSettings)?.ExportLegacyBoundaries ?? false; }
         }
 
         private readonly DateTime DefaultTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
@@ -50,7 +50,7 @@ namespace Brimeto.Ag.FarmModel.TMX
             var targetDir = Path.Combine(folder, "AgData");
             if (!Directory.Exists(targetDir))
                 Directory.CreateDirectory(targetDir);
-            var m = Path.Combine(targetDir, "manifest.xml");
+            var manifestPath = Path.Combine(targetDir, "manifest.xml");
             // The folder manifest is only written when there is a source. Item files are still
             // written without one.
             if (summary.Source != null)
@@ -61,7 +61,7 @@ namespace Brimeto.Ag.FarmModel.TMX
                 using (RandomNumberGenerator csprng = RandomNumberGenerator.Create())
                     csprng.GetBytes(iv);
 
-                using (XmlWriter writer = XmlWriter.Create(m))
+                using (XmlWriter writer = XmlWriter.Create(manifestPath))
                 {
                     writer.WriteStartDocument();
                     writer.WriteStartElement("manifest");
@@ -414,10 +414,10 @@ namespace Brimeto.Ag.FarmModel.TMX
             var properties = guidanceSet.GetOrCreateElement("properties");
             // Width and shift distance default to 0 when the property is missing. Operation is
             // only written when the property exists.
-            properties.SetPropertyValueIfNotExists("width", (double)pattern.Properties.GetValue("TmxGuidanceWidth", 0.0));
-            if (pattern.Properties.TryGetValue("TmxGuidanceOperation", out int m))
-                properties.SetPropertyValueIfNotExists("operation", m);
-            properties.SetPropertyValueIfNotExists("shift_distance", (double)pattern.Properties.GetValue("TmxGuidanceShiftDistance", 0.0));
+            properties.SetPropertyValueIfNotExists("width", pattern.Properties.GetValue("TmxGuidanceWidth", 0.0));
+            if (pattern.Properties.TryGetValue("TmxGuidanceOperation", out int operation))
+                properties.SetPropertyValueIfNotExists("operation", operation);
+            properties.SetPropertyValueIfNotExists("shift_distance", pattern.Properties.GetValue("TmxGuidanceShiftDistance", 0.0));
 
             properties.SetPropertyValueIfNotExists("num_headlands", type == TMXGuidanceType.HEADLAND ? ((Headland)pattern).NumberOfSwaths ?? 0 : 0);
 
